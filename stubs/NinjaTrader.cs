@@ -99,8 +99,7 @@ namespace NinjaTrader.Cbi
 		public Instrument(string name, Data.Bars recorded)
 		{
 			Recorded = recorded;
-			lock (known)
-				known[name] = this;
+			known[name] = this;
 		}
 
 		internal Data.Bars Recorded { get; }
@@ -108,8 +107,7 @@ namespace NinjaTrader.Cbi
 		// The stand-in knows only the instruments made above; the flag is not used.
 		public static Instrument GetInstrument(string name, bool flag)
 		{
-			lock (known)
-				return known.TryGetValue(name, out Instrument instrument) ? instrument : null;
+			return known.TryGetValue(name, out Instrument instrument) ? instrument : null;
 		}
 	}
 }

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 namespace TradingPlatform.BusinessLayer
 {
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public class InputParameterAttribute : Attribute
     {
         public InputParameterAttribute(string name, int index) { }
