@@ -153,7 +153,7 @@ namespace NinjaTrader.Data
 		}
 	}
 
-	public class BarsRequest
+	public class BarsRequest : IDisposable
 	{
 		private readonly Instrument instrument;
 		private readonly DateTime from;
@@ -179,6 +179,11 @@ namespace NinjaTrader.Data
 				if (recorded.GetTime(i) >= from && recorded.GetTime(i) <= to)
 					Bars.Add(recorded.GetTime(i), recorded.GetOpen(i), recorded.GetClose(i));
 			callback(this, ErrorCode.NoError, "");
+		}
+
+		public void Dispose()
+		{
+			Bars = null;
 		}
 	}
 }

@@ -2,6 +2,8 @@
 // Delta Bridge Link calls, and a History Player that plays the bars an Emulator connection holds.
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace TradingPlatform.BusinessLayer
 {
@@ -101,6 +103,11 @@ namespace TradingPlatform.BusinessLayer
 
         public string Id { get; }
         public ConnectionType Type { get; }
+
+        // How long the History Player takes to play a step; 0 plays it before the request returns.
+        public int StepMilliseconds { get; set; }
+
+        internal Task Played = Task.FromResult(0);
     }
 
     public class HistoryPlayerStepRequest
@@ -119,7 +126,9 @@ namespace TradingPlatform.BusinessLayer
             var connection = Connections[connectionId];
             if (connection.Type != ConnectionType.Emulator || connection.ToPlay.Count == 0) return;
             var bar = connection.ToPlay.Dequeue();
-            foreach (var chart in connection.Charts.ToArray()) chart.Play(bar);
+            Action play = () => { foreach (var chart in connection.Charts.ToArray()) chart.Play(bar); };
+            if (connection.StepMilliseconds == 0) play();
+            else connection.Played = connection.Played.ContinueWith(t => { Thread.Sleep(connection.StepMilliseconds); play(); });
         }
     }
 }

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 
 namespace DeltaBridgeTests
 {
@@ -14,6 +15,26 @@ namespace DeltaBridgeTests
             var port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
             return port;
+        }
+
+        // Waits until the port can be bound again: a stopped server's last session closes just
+        // after its client does, and till then Linux refuses the port.
+        public static void WaitFree(int port)
+        {
+            for (int i = 0; i < 200; i++)
+            {
+                try
+                {
+                    var l = new TcpListener(IPAddress.Loopback, port);
+                    l.Start();
+                    l.Stop();
+                    return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(10);
+                }
+            }
         }
 
         // Sends the lines on one connection and returns the reply to each, in order.

@@ -31,6 +31,7 @@ namespace DeltaBridgeTests
 		public void Dispose()
 		{
 			addOn.State = State.Terminated;
+			Client.WaitFree(Port);
 		}
 
 		[Fact]
@@ -59,6 +60,7 @@ namespace DeltaBridgeTests
 		public void Terminated_frees_the_port_and_a_later_Active_retries()
 		{
 			addOn.State = State.Terminated;
+			Client.WaitFree(Port);
 			var taken = new TcpListener(IPAddress.Loopback, Port);
 			taken.Start();
 			var output = new StringWriter();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using TradingPlatform.BusinessLayer;
 using DeltaBridge;
 using Xunit;
@@ -38,6 +39,16 @@ namespace DeltaBridgeTests
             Assert.Equal(new[] { "ok ", "ok time=2026-03-02T09:31:00 replay=on", "ok ", "ok time=2026-03-02T09:34:00 replay=on",
                     "err History Player is past 2026-03-02T09:32:00 - restart it at an earlier date" },
                 Client.Ask(Port, "step", "status", "advance 2026-03-02T09:34:00", "status", "goto 2026-03-02T09:32:00"));
+        }
+
+        [Fact]
+        public void Advance_waits_for_each_step_to_play()
+        {
+            Chart(ConnectionType.Emulator).Symbol.Connection.StepMilliseconds = 20;
+            Assert.Equal("ok ", Client.Ask(Port, "advance 2026-03-02T09:33:00")[0]);
+            // Steps sent and not yet played would move the replay on after the reply.
+            Thread.Sleep(200);
+            Assert.Equal("ok time=2026-03-02T09:33:00 replay=on", Client.Ask(Port, "status")[0]);
         }
 
         [Fact]

@@ -83,7 +83,7 @@ namespace DeltaBridge {
             return DateTime.ParseExact(s.Trim(), "yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
         }
 
-        public static string Iso(DateTime t) { return t.ToString("yyyy-MM-dd'T'HH:mm:ss"); }
+        public static string Iso(DateTime t) { return t.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture); }
 
         public static Exception Unknown(string cmd) { return new InvalidOperationException("unknown command: " + cmd); }
 

@@ -104,14 +104,19 @@ namespace DeltaBridge
             if (this.Local(this.lastUtc) > target)
                 throw new InvalidOperationException("History Player is past " + LinkServer.Iso(target) + " - restart it at an earlier date");
             const int limit = 20000;
-            // Stepping stops once the replay reaches or passes the target, or after 20000 steps,
+            // Stepping stops once the replay reaches or passes the target, or after 20000 polls,
             // so a stalled replay cannot hold the command thread forever; hitting the limit
             // returns without error.
+            var stepped = DateTime.MinValue;
             for (int i = 0; i < limit && this.Local(this.lastUtc) < target; i++)
             {
-                this.Step();
-                // The short pause gives the emulator time to process each step before lastUtc is
-                // read again.
+                // A new step is sent only once the emulator has played the last one (lastUtc has
+                // moved), or after half a second without that, so steps cannot pile up past the target.
+                if (this.lastUtc != stepped || i % 250 == 0)
+                {
+                    stepped = this.lastUtc;
+                    this.Step();
+                }
                 Thread.Sleep(2);
             }
         }

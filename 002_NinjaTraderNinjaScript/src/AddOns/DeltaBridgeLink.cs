@@ -173,14 +173,15 @@ namespace NinjaTrader.NinjaScript.AddOns
 			DateTime now = Now();
 			string text = null;
 			using (var done = new System.Threading.ManualResetEventSlim())
+			// Five-minute window ending at the replay time, e.g. now 14:30 asks for 14:25 to
+			// 14:30.
+			using (var request = new BarsRequest(instrument, now.AddMinutes(-5), now)
 			{
-				// Five-minute window ending at the replay time, e.g. now 14:30 asks for 14:25 to
-				// 14:30.
-				new BarsRequest(instrument, now.AddMinutes(-5), now)
-				{
-					BarsPeriod = new BarsPeriod { BarsPeriodType = BarsPeriodType.Minute, Value = 1 },
-					TradingHours = TradingHours.Get("CME US Index Futures ETH"),
-				}.Request((req, code, msg) =>
+				BarsPeriod = new BarsPeriod { BarsPeriodType = BarsPeriodType.Minute, Value = 1 },
+				TradingHours = TradingHours.Get("CME US Index Futures ETH"),
+			})
+			{
+				request.Request((req, code, msg) =>
 				{
 					var sb = new System.Text.StringBuilder("now=" + DeltaBridge.LinkServer.Iso(now) + " code=" + code + " " + msg);
 					for (int i = 0; i < req.Bars.Count; i++)
