@@ -111,7 +111,8 @@ namespace DeltaBridge
             for (int i = 0; i < limit && this.Local(this.lastUtc) < target; i++)
             {
                 // A new step is sent only once the emulator has played the last one (lastUtc has
-                // moved), or after half a second without that, so steps cannot pile up past the target.
+                // moved), or after half a second without that, so steps cannot pile up past the
+                // target.
                 if (this.lastUtc != stepped || i % 250 == 0)
                 {
                     stepped = this.lastUtc;
