@@ -148,7 +148,7 @@ namespace DeltaBridge
                 .OrderBy(c => c.GetParameters().Length)
                 .First();
             var args = ctor.GetParameters()
-                .Select(p => p.HasDefaultValue ? p.DefaultValue : (p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : (object)null))
+                .Select(p => p.HasDefaultValue ? p.DefaultValue : (p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null))
                 .ToArray();
             return ctor.Invoke(args);
         }
