@@ -107,7 +107,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 		private static System.Reflection.MethodInfo ResetMethod(Type t)
 		{
-			return t.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.FlattenHierarchy)
+			return t.GetMethods(All | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.FlattenHierarchy)
 				.FirstOrDefault(IsReset);
 		}
 
